@@ -25,10 +25,10 @@ public partial class App : Application
         base.OnStartup(e);
 
         DispatcherUnhandledException += OnUiException;
-        AppDomain.CurrentDomain.UnhandledException += (_, args) => ErrorLog.Write("AppDomain", args.ExceptionObject as Exception);
+        AppDomain.CurrentDomain.UnhandledException += (_, args) => ErrorLog.LogException("AppDomain", args.ExceptionObject as Exception);
         System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, args) =>
         {
-            ErrorLog.Write("Task", args.Exception);
+            ErrorLog.LogException("Task", args.Exception);
             args.SetObserved();
         };
 
@@ -64,8 +64,8 @@ public partial class App : Application
         }
 
         var settings = AppSettings.Load();
-        Localizer.Load(settings.Language);
-        ErrorLog.Write($"started {VersionInfo.GetVersionString()} on Windows {Environment.OSVersion.Version} [{Localizer.CultureName()}]");
+        Localizer.Initialize(settings.Language);
+        ErrorLog.LogInfo($"started {VersionInfo.GetVersionString()} on Windows {Environment.OSVersion.Version} [{Localizer.Culture.Name}]");
 
         var startHidden = e.Args.Contains("--hidden", StringComparer.OrdinalIgnoreCase);
 
@@ -95,13 +95,13 @@ public partial class App : Application
 
     private void OnUiException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
     {
-        ErrorLog.Write("UI", e.Exception);
+        ErrorLog.LogException("UI", e.Exception);
         e.Handled = true;
 
         if (!_started)
         {
             System.Windows.MessageBox.Show(
-                Localizer.Get("App.Init") + "\n\n" + e.Exception.Message,
+                Localizer.Translate("Pi Head Tracker could not start.") + "\n\n" + e.Exception.Message,
                 "PiHeadTracker", MessageBoxButton.OK, MessageBoxImage.Error);
             Shutdown(1);
             return;
@@ -111,7 +111,7 @@ public partial class App : Application
         if (_crashShown) return;
         _crashShown = true;
         System.Windows.MessageBox.Show(
-            Localizer.Get("App.Crash"),
+            Localizer.Translate("Something went wrong. Pi Head Tracker keeps running; the details are in the log."),
             "PiHeadTracker", MessageBoxButton.OK, MessageBoxImage.Warning);
     }
 
@@ -123,7 +123,7 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
-        ErrorLog.Write("exiting");
+        ErrorLog.LogInfo("exiting");
         // ReleaseMutex throws when this thread never owned it, for instance after the second-copy
         // path, so failures are swallowed.
         try { _instanceMutex?.ReleaseMutex(); } catch { }

@@ -96,7 +96,7 @@ public sealed class CurveEditor : FrameworkElement
             Label(dc, $"{_maxIn * i / 6.0:0}°", new Point(x, r.Bottom + 6), axis, dpi, center: true);
             Label(dc, $"{_maxOut * i / 6.0:0}°", new Point(r.Left - 8, y - 8), axis, dpi, right: true);
         }
-        Label(dc, Localizer.Get("Curve.XAxis"), new Point(r.Right, r.Bottom + 20), axis, dpi, right: true);
+        Label(dc, Localizer.Translate("Head angle"), new Point(r.Right, r.Bottom + 20), axis, dpi, right: true);
 
         // Identity reference dash (input → same output, capped at max output)
         var dash = new Pen(axis, 1) { DashStyle = new DashStyle(new[] { 4.0, 4.0 }, 0) };
@@ -109,12 +109,12 @@ public sealed class CurveEditor : FrameworkElement
         var geom = new StreamGeometry();
         using (var ctx = geom.Open())
         {
-            ctx.BeginFigure(ToScreen(0, CurvePresets.Evaluate(pts, 0)), false, false);
+            ctx.BeginFigure(ToScreen(0, CurvePresets.EvaluateCurve(pts, 0)), false, false);
             const int steps = 200;
             for (var i = 1; i <= steps; i++)
             {
                 var x = _maxIn * i / steps;
-                ctx.LineTo(ToScreen(x, CurvePresets.Evaluate(pts, x)), true, false);
+                ctx.LineTo(ToScreen(x, CurvePresets.EvaluateCurve(pts, x)), true, false);
             }
         }
         // The clip is 2 units wider than the plot on each side, so the 2.5-wide stroke is not cut
@@ -139,7 +139,7 @@ public sealed class CurveEditor : FrameworkElement
             // The sign of the live input is dropped and the value is clamped, so -120 with a 90
             // maximum is shown at 90.
             var x = Math.Min(Math.Abs(li), _maxIn);
-            var y = CurvePresets.Evaluate(pts, x);
+            var y = CurvePresets.EvaluateCurve(pts, x);
             var p = ToScreen(x, y);
             var live = new Pen(Res("WarnBrush"), 1) { DashStyle = new DashStyle(new[] { 2.0, 3.0 }, 0) };
             dc.DrawLine(live, new Point(p.X, r.Bottom), p);
@@ -185,7 +185,7 @@ public sealed class CurveEditor : FrameworkElement
             {
                 // Seeding the knot at the current curve value means adding it leaves the shape
                 // unchanged until it is dragged.
-                var y = CurvePresets.Evaluate(Points, x);
+                var y = CurvePresets.EvaluateCurve(Points, x);
                 _points.Add(new CurvePoint(x, y));
                 _points.Sort((a, b) => a.X.CompareTo(b.X));
                 // The index is found again after sorting so the new knot can be dragged straight

@@ -20,7 +20,7 @@ public partial class CurveWindow
         _settings = settings;
         _saved = saved;
         InitializeComponent();
-        Localizer.Apply(this);
+        Localizer.Localize(this);
         // Editor.Points is read when the event fires, so every edit is written to the axis
         // selected at that moment and saved at once.
         Editor.CurveChanged += () => Store(Editor.Points);
@@ -44,10 +44,10 @@ public partial class CurveWindow
 
     private void LoadAxis()
     {
-        var (min, max) = CurvePresets.AxisBounds(_axis);
+        var (min, max) = CurvePresets.GetAxisLimits(_axis);
         // A null stored curve falls back to the axis default without writing it to settings; only
         // an edit or preset stores one.
-        Editor.SetCurve(Current ?? CurvePresets.DefaultCurve(_axis), min, max);
+        Editor.SetCurve(Current ?? CurvePresets.CreateLinearCurve(_axis), min, max);
     }
 
     private void Store(CurvePoint[] points)
@@ -90,9 +90,9 @@ public partial class CurveWindow
     {
         CurvePoint[] points = (string)((System.Windows.Controls.Button)sender).Tag switch
         {
-            "wider" => CurvePresets.WiderCurve(_axis),
-            "tighter" => CurvePresets.TighterCurve(_axis),
-            _ => CurvePresets.DefaultCurve(_axis),
+            "wider" => CurvePresets.CreateBoundedCurve(_axis),
+            "tighter" => CurvePresets.CreateEaseCurve(_axis),
+            _ => CurvePresets.CreateLinearCurve(_axis),
         };
         // The preset is stored and saved first, then LoadAxis reads it back from settings so the
         // editor shows exactly what was saved.

@@ -11,7 +11,7 @@ public partial class InputDialog
     public InputDialog(string prompt, string initial, Func<string, string?>? validate = null)
     {
         InitializeComponent();
-        Localizer.Apply(this);
+        Localizer.Localize(this);
         _validate = validate;
         Prompt.Text = prompt;
         Input.Text = initial;

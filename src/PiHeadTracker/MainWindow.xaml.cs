@@ -58,7 +58,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
-        Localizer.LocalizeTree(this);
+        Localizer.Localize(this);
         // _output and _tracker are still null here. Code reached from this call uses _output only
         // through ?..
         LoadSettingsIntoUi();
@@ -98,7 +98,7 @@ public partial class MainWindow : Window
         };
         _tray.ExitRequested += ExitApp;
 
-        _joystick.Subscribe(OnJoyButton);
+        _joystick.Activity += OnJoyButton;
         Closing += OnClosing;
         Closed += (_, _) =>
         {
@@ -165,7 +165,7 @@ public partial class MainWindow : Window
         var game = _output?.GameName;
 
         var status = state.Connection() == ConnectionState.Connected
-            ? Localizer.L(L.TooltipFmt, state.MotionRateHz())
+            ? Localizer.L(L.TooltipFmt, state.ImuFps())
             : Localizer.L(L.TooltipDisconnected);
         if (state.Paused()) status += Localizer.L(L.TooltipPaused);
         if (game != null) status += $" · {game}";
@@ -505,7 +505,7 @@ public partial class MainWindow : Window
                 // A button already bound to the other action is refused, so one press never
                 // triggers both actions.
                 if (button == JoyButton.Parse(boundTo))
-                    ShowHotkeyNote(Localizer.L(L.HotkeyDuplicate, button.Name()), warn: true);
+                    ShowHotkeyNote(Localizer.L(L.HotkeyDuplicate, button.ToDisplayString()), warn: true);
                 else
                     EndJoyCapture(button.ToString(), Localizer.L(L.HotkeySaved));
             }
@@ -526,7 +526,7 @@ public partial class MainWindow : Window
         }
         _capturingJoy = (string)button.Tag;
         UpdateJoyLabels();
-        ShowHotkeyNote(_joystick.DeviceCount() > 0 ? Localizer.L(L.JoyPressPrompt) : Localizer.L(L.JoyNoDevice));
+        ShowHotkeyNote(_joystick.DeviceCount > 0 ? Localizer.L(L.JoyPressPrompt) : Localizer.L(L.JoyNoDevice));
     }
 
     private void EndJoyCapture(string? value, string note)
@@ -554,10 +554,10 @@ public partial class MainWindow : Window
     {
         var joy = JoyButton.Parse(value);
         var label = capturing ? Localizer.L(L.KeyPressed)
-                  : joy.IsValid() ? joy.Name()
+                  : joy.IsSet ? joy.ToDisplayString()
                   : Localizer.L(L.NotSet);
         button.Content = new System.Windows.Controls.TextBlock { Text = label, TextTrimming = System.Windows.TextTrimming.CharacterEllipsis };
-        button.ToolTip = joy.IsValid() && !capturing ? joy.Name() : null;
+        button.ToolTip = joy.IsSet && !capturing ? joy.ToDisplayString() : null;
     }
 
     // --- Auto-center during gameplay -------------------------------------------
@@ -600,7 +600,7 @@ public partial class MainWindow : Window
     {
         if (_loading) return;
         var lang = (string)((System.Windows.Controls.RadioButton)sender).Tag;
-        if (lang == Localizer.Current()) return;
+        if (lang == Localizer.Language) return;
         var question = lang == Localizer.Hu ? L.RestartToSwitchHu : L.RestartToSwitchEn;
         if (System.Windows.MessageBox.Show(this, question,
                 L.AppTitle, MessageBoxButton.YesNo, MessageBoxImage.Information) != MessageBoxResult.Yes)
@@ -622,7 +622,7 @@ public partial class MainWindow : Window
         // The new instance starts minimized. If it cannot be launched, this one keeps running
         // rather than exiting.
         try { System.Diagnostics.Process.Start(new ProcessStartInfo(Environment.ProcessPath!, Args.Minimized) { UseShellExecute = false }); }
-        catch (Exception ex) { ErrorLog.Report(L.SetupFailed, ex); return; }
+        catch (Exception ex) { ErrorLog.LogException(L.SetupFailed, ex); return; }
         ExitApp();
     }
 
@@ -634,7 +634,7 @@ public partial class MainWindow : Window
         foreach (System.Windows.Controls.RadioButton rb in ViewPicker.Children)
             rb.IsChecked = (string)rb.Tag == (_settings.ViewMode == "tunnel" ? "tunnel" : "3d");
         foreach (System.Windows.Controls.RadioButton rb in LangPicker.Children)
-            rb.IsChecked = (string)rb.Tag == Localizer.Current();
+            rb.IsChecked = (string)rb.Tag == Localizer.Language;
         UpdateAutoCenterNote();
     }
 
@@ -705,11 +705,11 @@ public partial class MainWindow : Window
 
     private void Guide_Click(object sender, RoutedEventArgs e)
     {
-        var local = Path.Combine(AppContext.BaseDirectory, Localizer.IsHungarian() ? L.GuideFileHu : L.GuideFile);
+        var local = Path.Combine(AppContext.BaseDirectory, Localizer.IsDefaultLanguage ? L.GuideFileHu : L.GuideFile);
         // The local guide is preferred, and the online one is used when it is not installed.
-        var target = File.Exists(local) ? local : Localizer.IsHungarian() ? L.GuideUrlHu : L.GuideUrl;
+        var target = File.Exists(local) ? local : Localizer.IsDefaultLanguage ? L.GuideUrlHu : L.GuideUrl;
         try { System.Diagnostics.Process.Start(new ProcessStartInfo(target) { UseShellExecute = true }); }
-        catch (Exception ex) { ErrorLog.Report(L.GuideOpenFailed, ex); }
+        catch (Exception ex) { ErrorLog.LogException(L.GuideOpenFailed, ex); }
     }
 
     private void Reset_Click(object sender, RoutedEventArgs e)
@@ -1003,9 +1003,9 @@ public partial class MainWindow : Window
             return;
         }
         imported.Smoothing = Math.Clamp(imported.Smoothing, 0, 1);
-        imported.YawCurve = CurvePresets.Sanitize(imported.YawCurve, L.AxisYaw);
-        imported.PitchCurve = CurvePresets.Sanitize(imported.PitchCurve, L.AxisPitch);
-        imported.RollCurve = CurvePresets.Sanitize(imported.RollCurve, L.AxisRoll);
+        imported.YawCurve = CurvePresets.NormalizeCurve(imported.YawCurve, L.AxisYaw);
+        imported.PitchCurve = CurvePresets.NormalizeCurve(imported.PitchCurve, L.AxisPitch);
+        imported.RollCurve = CurvePresets.NormalizeCurve(imported.RollCurve, L.AxisRoll);
 
         // A file marked as default, or one without a name, takes its name from the file name, so
         // it never collides with the reserved default name.
@@ -1268,7 +1268,7 @@ public partial class MainWindow : Window
         StatusText.Text = _tracker.StatusText();
         StatusDot.Fill = (Brush)FindResource(live ? "Green" : connected ? "Accent" : "Amber");
         RateText.Text = connected ? Localizer.L(L.RateFmt, _tracker.SampleRate()) : L.KeyNone;
-        DeviceText.Text = _tracker.DeviceName ?? L.KeyNone;
+        DeviceText.Text = _tracker.DeviceDescription ?? L.KeyNone;
         UpdateGameStatus();
 
         ViewHint.Visibility = connected ? Visibility.Collapsed : Visibility.Visible;

@@ -41,7 +41,7 @@ public partial class WizardWindow : Window
     public WizardWindow(HeadTracker tracker, AppSettings settings)
     {
         InitializeComponent();
-        Localizer.Apply(this);
+        Localizer.Localize(this);
         _tracker = tracker;
         _settings = settings;
         // One dot per VisibleSteps entry, so a dot's index matches that step's position in the
@@ -77,27 +77,27 @@ public partial class WizardWindow : Window
 
         SecondaryButton.Visibility = Visibility.Visible;
         PrimaryButton.Visibility = Visibility.Visible;
-        SecondaryButton.Content = Localizer.Get("Wizard.Skip");
+        SecondaryButton.Content = Localizer.Translate("Skip");
         PrimaryButton.IsEnabled = true;
 
         switch (step)
         {
             case WizardStep.Intro:
-                Show("Refresh", Localizer.Get("Wizard.Hello.Title"),
-                    Localizer.Get("Wizard.Hello.Body"));
-                PrimaryButton.Content = Localizer.Get("Wizard.Start");
+                Show("Refresh", Localizer.Translate("Set up your tracker"),
+                    Localizer.Translate("This assistant finds out how the tracker sits on your head. It takes about a minute."));
+                PrimaryButton.Content = Localizer.Translate("Start");
                 break;
 
             case WizardStep.LevelHold:
-                Show("CenterFocus", Localizer.Get("Wizard.Center.Title"),
-                    Localizer.Get("Wizard.Center.Body"));
-                PrimaryButton.Content = Localizer.Get("Wizard.Ready");
-                SecondaryButton.Content = Localizer.Get("Wizard.Back");
+                Show("CenterFocus", Localizer.Translate("Keep the tracker still"),
+                    Localizer.Translate("Put the tracker down on your desk, or hold your head completely still, so the sensor can calibrate. Press Ready when it is still."));
+                PrimaryButton.Content = Localizer.Translate("Ready");
+                SecondaryButton.Content = Localizer.Translate("Skip this step");
                 break;
 
             case WizardStep.Settle:
-                Show("Loading", Localizer.Get("Wizard.Capture.Title"),
-                    Localizer.Get("Wizard.Capture.Body"));
+                Show("Loading", Localizer.Translate("Calibrating…"),
+                    Localizer.Translate("Keep still for a few seconds."));
                 PrimaryButton.Visibility = Visibility.Hidden;
                 SecondaryButton.Visibility = Visibility.Hidden;
                 // Settle has no buttons. Tick moves on to NodHold once 3 s have passed since
@@ -106,36 +106,36 @@ public partial class WizardWindow : Window
                 break;
 
             case WizardStep.NodHold:
-                Show("TableStand", Localizer.Get("Wizard.Table.Title"),
-                    Localizer.Get("Wizard.Table.Body"));
-                PrimaryButton.Content = Localizer.Get("Wizard.TableReady");
+                Show("TableStand", Localizer.Translate("Look at the screen"),
+                    Localizer.Translate("Wear the tracker, sit as you do when you play and look at the middle of the screen. Press Ready and keep still."));
+                PrimaryButton.Content = Localizer.Translate("Ready");
                 break;
 
             case WizardStep.NodReturn:
-                Show("RotateRight", Localizer.Get("Wizard.Rotate.Title"),
-                    Localizer.Get("Wizard.Rotate.Body"));
+                Show("RotateRight", Localizer.Translate("Tilt your head down"),
+                    Localizer.Translate("Slowly nod down, as if looking at your keyboard, and hold it there."));
                 PrimaryButton.Visibility = Visibility.Hidden;
                 _waiting = true;
                 break;
 
             case WizardStep.Confirm:
-                Show("Nod", Localizer.Get("Wizard.Confirm.Title"),
-                    Localizer.Get("Wizard.Confirm.Body"));
+                Show("Nod", Localizer.Translate("Look back at the screen"),
+                    Localizer.Translate("Raise your head and look at the middle of the screen again."));
                 PrimaryButton.Visibility = Visibility.Hidden;
                 _waiting = true;
                 break;
 
             case WizardStep.Finished:
-                Show("CheckCircle", Localizer.Get("Wizard.Done.Title"),
-                    Localizer.Get("Wizard.Done.Body"));
-                PrimaryButton.Content = Localizer.Get("Wizard.Play");
-                SecondaryButton.Content = Localizer.Get("Wizard.Redo");
+                Show("CheckCircle", Localizer.Translate("All set"),
+                    Localizer.Translate("The tracker now knows which way you face."));
+                PrimaryButton.Content = Localizer.Translate("Done");
+                SecondaryButton.Content = Localizer.Translate("Do it again");
                 break;
 
             // Failed sets no text here. Fail calls Show after this, otherwise the previous step's
             // text would stay on screen.
             case WizardStep.Failed:
-                PrimaryButton.Content = Localizer.Get("Wizard.Retry");
+                PrimaryButton.Content = Localizer.Translate("Try again");
                 break;
         }
         UpdateDots();
@@ -218,7 +218,7 @@ public partial class WizardWindow : Window
         // Pause until the tracker is connected again.
         if (_tracker.CurrentConnectionState() != ConnectionState.Connected && _step is not WizardStep.Intro and not WizardStep.Finished)
         {
-            HoldHint.Text = Localizer.Get("Wizard.LinkLost");
+            HoldHint.Text = Localizer.Translate("The tracker is not connected. Waiting for it…");
             ResetHold();
             return;
         }
@@ -230,7 +230,7 @@ public partial class WizardWindow : Window
         switch (_step)
         {
             case WizardStep.LevelHold:
-                if (Hold(dps < TableStillDps, g, seconds: 1.5, Localizer.Get("Wizard.HoldStill")))
+                if (Hold(dps < TableStillDps, g, seconds: 1.5, Localizer.Translate("Keep the tracker completely still…")))
                 {
                     _tracker.CurveMapper();
                     Go(WizardStep.Settle);
@@ -243,7 +243,7 @@ public partial class WizardWindow : Window
                 break;
 
             case WizardStep.NodHold:
-                if (Hold(dps < StillDps, g, seconds: 1.5, Localizer.Get("Wizard.HoldTable")))
+                if (Hold(dps < StillDps, g, seconds: 1.5, Localizer.Translate("Keep your head still…")))
                 {
                     // Averages the held samples. _holdCount is at least 1 here because Hold adds a
                     // sample before it can return true.
@@ -258,7 +258,7 @@ public partial class WizardWindow : Window
                 // enough, the hint asks for more rotation.
                 bool liftPhase = spansDeg > MinNodDegrees && dps < StillDps;
                 if (Hold(liftPhase, g, seconds: 1.2,
-                    spansDeg <= MinNodDegrees ? Localizer.Get("Wizard.Span.More") : Localizer.Get("Wizard.Rotate.Hold")))
+                    spansDeg <= MinNodDegrees ? Localizer.Translate("Tilt a little further down…") : Localizer.Translate("Hold it there…")))
                 {
                     _up1 = Vector3.Normalize(_holdSum / _holdCount);
                     Go(WizardStep.Confirm);
@@ -266,14 +266,14 @@ public partial class WizardWindow : Window
                 // Go resets _stepStart, so this check cannot fire on the same tick the step
                 // advanced to Confirm.
                 if ((DateTime.Now - _stepStart).TotalSeconds > 20)
-                    Fail(Localizer.Get("Wizard.TooFast"), Localizer.Get("Wizard.TooFast.Body"));
+                    Fail(Localizer.Translate("That didn't work"), Localizer.Translate("Tilt your head further down and hold it still for a moment, then try again."));
                 break;
 
             case WizardStep.Confirm:
                 // Confirm needs the head back within 10° of the first pose.
                 bool nod = AngleDeg(g, _up0) < 10.0 && dps < StillDps;
                 if (Hold(nod, g, seconds: 1.0,
-                    Localizer.Get("Wizard.Confirm.Hold")))
+                    Localizer.Translate("Hold still…")))
                     Finish();
                 break;
         }
@@ -296,7 +296,7 @@ public partial class WizardWindow : Window
         _holdCount++;
         double progress = (DateTime.Now - _holdStart).TotalSeconds / seconds;
         HoldFill.Width = Math.Min(progress, 1.0) * HoldTrack.ActualWidth;
-        HoldHint.Text = Localizer.Get("Wizard.Keep");
+        HoldHint.Text = Localizer.Translate("Keep still…");
         return progress >= 1.0;
     }
 
@@ -315,7 +315,7 @@ public partial class WizardWindow : Window
         var span = d - Vector3.Dot(d, _up0) * _up0;
         if (span.Length() < 0.2f)
         {
-            Fail(Localizer.Get("Wizard.NoSpan"), Localizer.Get("Wizard.NoSpan.Body"));
+            Fail(Localizer.Translate("Not enough movement"), Localizer.Translate("The nod was too small to tell which way is forward. Tilt your head further down and try again."));
             return;
         }
         span = Vector3.Normalize(span);

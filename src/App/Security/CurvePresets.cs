@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Localization2;
+using Localization;
 using PiHeadTracker.Core;
 
 namespace App.Security;
@@ -33,7 +33,7 @@ public static class CurvePresets
             .Select(p => new CurvePoint(Math.Clamp(p.X, 0d, maxX), Math.Clamp(p.Y, 0d, maxY)))
             .OrderBy(p => p.X).DistinctBy(p => Math.Round(p.X, 3)).ToList();
         // A point already at X=0 is overwritten, so its Y is discarded.
-        if (result[0].X > 0) { result.Insert(0, new CurvePoint(0, 0)); } else { result[0] = new CurvePoint(0, 0); }
+        if (result.Count == 0 || result[0].X > 0) { result.Insert(0, new CurvePoint(0, 0)); } else { result[0] = new CurvePoint(0, 0); }
         if (result.Count < 2) { return null; }
         for (int i = 1; i < result.Count; i++)
         {

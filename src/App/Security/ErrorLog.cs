@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Localization2;
+using Localization;
 
 namespace App.Security;
 

@@ -26,13 +26,13 @@ public sealed class HeadTracker : IDisposable
     private const double AutoCenterRangeDegrees = 25.0;
     private readonly AppSettings _settings;
 
-    private readonly GameDetector _output;
+    private readonly GameDetector? _output;
 
     private readonly Thread _thread;
-    private readonly PoseFilter _filter = new();
-    private readonly AxisSmoother _yawSmoother = new();
-    private readonly AxisSmoother _pitchSmoother = new();
-    private readonly AxisSmoother _rollSmoother = new();
+    private readonly OrientationTracker _filter = new();
+    private readonly LowPassFilter _yawSmoother = new();
+    private readonly LowPassFilter _pitchSmoother = new();
+    private readonly LowPassFilter _rollSmoother = new();
 
     private readonly object _lock = new();
 
@@ -44,9 +44,9 @@ public sealed class HeadTracker : IDisposable
 
     private volatile bool _paused;
 
-    private string _statusText = App.Security.Localizer.C(StringTable.Text363());
+    private string _statusText = App.Security.Localizer.Translate(StringTable.Text363());
 
-    private TrackerDevice? _device;
+    private TrackerConnection? _device;
 
     private HeadPose _finalPose;
     private HeadPose _rawPose;
@@ -124,7 +124,7 @@ public sealed class HeadTracker : IDisposable
     /// </summary>
     /// <param name="settings">Live app settings (mounting axis, gains, curves, filter, ...).</param>
     /// <param name="output">Downstream consumer of the fused angles; null disables forwarding.</param>
-    public HeadTracker(AppSettings settings, GameDetector output)
+    public HeadTracker(AppSettings settings, GameDetector? output)
     {
         _settings = settings;
         _output = output;
@@ -246,14 +246,14 @@ public sealed class HeadTracker : IDisposable
     {
         lock (_lock)
         {
-            // _firmwareStatus.a() is checked so a second bundle cannot be queued while one is
+            // _firmwareStatus.IsInProgress() is checked so a second bundle cannot be queued while one is
             // already flagged in progress.
-            if (_state != ConnectionState.Connected || _firmwareStatus.a() || !_firmwareSupported) return false;
+            if (_state != ConnectionState.Connected || _firmwareStatus.IsInProgress() || !_firmwareSupported) return false;
 
             // The tracking thread reads and clears this field outside the lock, so only one
             // pending bundle is held at a time and a later assignment replaces it.
             _pendingFirmware = bundle;
-            _firmwareStatus = new FirmwareStatus(true, 0.0, App.Security.Localizer.C(StringTable.Text519()), null);
+            _firmwareStatus = new FirmwareStatus(true, 0.0, App.Security.Localizer.Translate(StringTable.Text519()), null);
             return true;
         }
     }
@@ -265,7 +265,7 @@ public sealed class HeadTracker : IDisposable
     {
         _resetRequested = true;
 
-        Sounds.A(FormatKind.Empty);
+        Sounds.Play(FormatKind.Empty);
     }
 
     public void CurveMapper()
@@ -281,7 +281,7 @@ public sealed class HeadTracker : IDisposable
     {
         while (_running)
         {
-            SetState(ConnectionState.Searching, App.Security.Localizer.C(StringTable.Text363()));
+            SetState(ConnectionState.Searching, App.Security.Localizer.Translate(StringTable.Text363()));
             _device = FindDevice();
             // With no device found, the loop sleeps before sweeping the ports again, so an
             // unplugged tracker does not spin the thread.
@@ -291,15 +291,15 @@ public sealed class HeadTracker : IDisposable
                 continue;
             }
 
-            string port = _device.A;
+            string port = _device.PortName;
 
-            DeviceDescription = App.Security.Localizer.A(StringTable.Text520(), _device.A(), _device.B(), port);
+            DeviceDescription = App.Security.Localizer.TranslateFormat(StringTable.Text520(), _device.DeviceId, _device.ProtocolVersion, port);
             lock (_lock)
             {
                 _connectionCount++;
                 _connectedSince = DateTime.UtcNow;
-                _deviceVersion = _device.B();
-                _firmwareSupported = _device.b();
+                _deviceVersion = _device.ProtocolVersion;
+                _firmwareSupported = _device.IsVerified;
                 _calibrating = false;
 
                 // A successful connection clears the previous scan failure so the UI stops
@@ -308,8 +308,8 @@ public sealed class HeadTracker : IDisposable
                 _scanPort = null;
             }
 
-            SetState(ConnectionState.Connected, _device.b() ? App.Security.Localizer.C(StringTable.Text522()) : App.Security.Localizer.C(StringTable.Text521()));
-            ErrorLog.A(StringTable.Text523() + DeviceDescription + StringTable.Text417() + _device.b());
+            SetState(ConnectionState.Connected, _device.IsVerified ? App.Security.Localizer.Translate(StringTable.Text522()) : App.Security.Localizer.Translate(StringTable.Text521()));
+            ErrorLog.LogInfo(StringTable.Text523() + DeviceDescription + StringTable.Text417() + _device.IsVerified);
 
             try
             {
@@ -317,13 +317,13 @@ public sealed class HeadTracker : IDisposable
             }
             catch (Exception ex)
             {
-                ErrorLog.a(StringTable.Text524() + ex.Message);
+                ErrorLog.LogError(StringTable.Text524() + ex.Message);
             }
 
-            ErrorLog.A(StringTable.Text525());
+            ErrorLog.LogInfo(StringTable.Text525());
             // Output is told to stop before the device is released, whether tracking ended
             // normally or threw.
-            _output?.c();
+            _output?.Stop();
             _device.Dispose();
             _device = null;
             DeviceDescription = null;
@@ -334,15 +334,15 @@ public sealed class HeadTracker : IDisposable
     /// Tries each candidate port in turn and returns the first device that answers. When none does, records
     /// why, so the UI can tell a busy port from a silent one.
     /// </summary>
-    private TrackerDevice? FindDevice()
+    private TrackerConnection? FindDevice()
     {
         ScanResult result = ScanResult.NoPicoPort;
         string? resultPort = null;
-        foreach (string? port in TrackerDevice.A(out HashSet<string?> candidates))
+        foreach (string? port in TrackerConnection.ListPortNames(out HashSet<string?> candidates))
         {
             if (!_running) return null; // service shutting down — stop mid-sweep
             bool marked = candidates.Contains(port);
-            TrackerDevice? device = TrackerDevice.A(port, marked, out KeyUsage usage);
+            TrackerConnection? device = TrackerConnection.OpenDevice(port, marked, out KeyUsage usage);
             if (device is not null) return device;
 
             // Only marked candidates affect the reported reason; unmarked ports that fail are
@@ -361,16 +361,16 @@ public sealed class HeadTracker : IDisposable
     /// <summary>
     /// Runs the fusion loop for one connected device until the port goes away or a firmware update takes over.
     /// </summary>
-    private void Track(TrackerDevice device)
+    private void Track(TrackerConnection device)
     {
         // Filter, smoothers and bias reference are reset per connection, and a rebase is forced so
         // the first pose after warm-up seeds the reference frame.
-        _filter.b();
-        _filter.A(5.0);
-        _yawSmoother.b();
-        _pitchSmoother.b();
-        _rollSmoother.b();
-        _center.B();
+        _filter.Reset();
+        _filter.ProportionalGain = 5.0;
+        _yawSmoother.Reset();
+        _pitchSmoother.Reset();
+        _rollSmoother.Reset();
+        _center.Reset();
         _referenceReady = false;
         _resetRequested = true;
 
@@ -379,15 +379,15 @@ public sealed class HeadTracker : IDisposable
         int windowCount = 0;
         int misses = 0;
 
-        double scale = device.c();
+        double scale = device.GyroScale;
 
         while (_running)
         {
             if (_zeroRequested)
             {
                 _zeroRequested = false;
-                _center.B();
-                device.a(StringTable.Text526());
+                _center.Reset();
+                device.SendLine(StringTable.Text526());
             }
 
             // The pending bundle is taken once and cleared; after the update attempt the loop
@@ -400,18 +400,18 @@ public sealed class HeadTracker : IDisposable
                 break;
             }
 
-            OrientationSample? next = device.d();
-            if (device.C() != _calibrating)
+            OrientationSample? next = device.ReadSample();
+            if (device.IsCalibrating != _calibrating)
             {
-                lock (_lock) _calibrating = device.C();
-                SetState(ConnectionState.Connected, device.C() ? App.Security.Localizer.C(StringTable.Text527()) : _firmwareSupported ? App.Security.Localizer.C(StringTable.Text522()) : App.Security.Localizer.C(StringTable.Text521()));
+                lock (_lock) _calibrating = device.IsCalibrating;
+                SetState(ConnectionState.Connected, device.IsCalibrating ? App.Security.Localizer.Translate(StringTable.Text527()) : _firmwareSupported ? App.Security.Localizer.Translate(StringTable.Text522()) : App.Security.Localizer.Translate(StringTable.Text521()));
             }
 
             if (next is not OrientationSample sample)
             {
                 // Missing samples while the device is calibrating are expected and never count
                 // toward a disconnect.
-                if (device.C()) { misses = 0; continue; }
+                if (device.IsCalibrating) { misses = 0; continue; }
 
                 // Up to six consecutive empty reads are tolerated; the seventh ends tracking for
                 // this device.
@@ -422,7 +422,7 @@ public sealed class HeadTracker : IDisposable
 
             // dt is clamped to 0.5..50 ms so a stalled or duplicated timestamp cannot blow up
             // integration, rate windows or smoothing.
-            double dt = Math.Clamp(sample.D(), 0.0005, 0.05);
+            double dt = Math.Clamp(sample.Dt(), 0.0005, 0.05);
             elapsed += dt;
             windowTime += dt;
             windowCount++;
@@ -434,18 +434,18 @@ public sealed class HeadTracker : IDisposable
                 windowCount = 0;
             }
 
-            Vector3 gyro = new Vector3((float)sample.b(), (float)sample.C(), (float)sample.c()) / (float)scale;
+            Vector3 gyro = new Vector3((float)sample.GyroX(), (float)sample.GyroY(), (float)sample.GyroZ()) / (float)scale;
             // The raw rate is fed to the bias estimator first, then the current bias is subtracted
             // and converted from degrees to radians.
-            _center.A(gyro);
-            Vector3 rate = (gyro - _center.A()) * (float)DegToRad;
-            UpdateDiagnostics(sample, gyro - _center.A());
+            _center.Add(gyro);
+            Vector3 rate = (gyro - _center.Bias()) * (float)DegToRad;
+            UpdateDiagnostics(sample, gyro - _center.Bias());
             if (elapsed > WarmupSeconds)
             {
-                _filter.A(0.5);
+                _filter.ProportionalGain = 0.5;
             }
 
-            _filter.A(rate.X, rate.Y, rate.Z, sample.A(), sample.a(), sample.B(), dt);
+            _filter.Update(rate.X, rate.Y, rate.Z, sample.AccelX(), sample.AccelY(), sample.AccelZ(), dt);
             // Samples during warm-up still feed the filter so it converges, but no pose is
             // produced.
             if (elapsed < WarmupSeconds)
@@ -453,7 +453,7 @@ public sealed class HeadTracker : IDisposable
                 continue;
             }
 
-            Quaternion orientation = _filter.B();
+            Quaternion orientation = _filter.GetOrientation;
             // Rebase runs before the flag is cleared so a request arriving mid-rebase is not lost.
             if (_resetRequested)
             {
@@ -472,14 +472,14 @@ public sealed class HeadTracker : IDisposable
     /// <summary>
     /// Installs a firmware bundle on the tracking thread, publishing progress and the outcome.
     /// </summary>
-    private void UpdateFirmware(TrackerDevice device, FirmwareBundle bundle)
+    private void UpdateFirmware(TrackerConnection device, FirmwareBundle bundle)
     {
-        _output?.c();
+        _output?.Stop();
         try
         {
             // The progress callback runs under the lock so readers of CurrentStatus always see a
             // consistent snapshot.
-            device.A(bundle, (progress, text) =>
+            device.UploadFirmware(bundle, (progress, text) =>
             {
                 lock (_lock)
                 {
@@ -488,17 +488,17 @@ public sealed class HeadTracker : IDisposable
             });
             lock (_lock)
             {
-                _firmwareStatus = new FirmwareStatus(false, 1.0, App.Security.Localizer.A(StringTable.Text528(), bundle.Version), true);
+                _firmwareStatus = new FirmwareStatus(false, 1.0, App.Security.Localizer.TranslateFormat(StringTable.Text528(), bundle.Version), true);
             }
-            ErrorLog.A(StringTable.Text529() + bundle.Version + StringTable.Text530());
+            ErrorLog.LogInfo(StringTable.Text529() + bundle.Version + StringTable.Text530());
         }
         catch (Exception ex)
         {
             lock (_lock)
             {
-                _firmwareStatus = new FirmwareStatus(false, 0.0, App.Security.Localizer.C(StringTable.Text531()) + ex.Message, false);
+                _firmwareStatus = new FirmwareStatus(false, 0.0, App.Security.Localizer.Translate(StringTable.Text531()) + ex.Message, false);
             }
-            ErrorLog.A(StringTable.Text532(), ex);
+            ErrorLog.LogException(StringTable.Text532(), ex);
         }
     }
 
@@ -507,7 +507,7 @@ public sealed class HeadTracker : IDisposable
     /// </summary>
     private void UpdateDiagnostics(OrientationSample sample, Vector3 correctedRate)
     {
-        Vector3 accel = new((float)sample.A(), (float)sample.a(), (float)sample.B());
+        Vector3 accel = new((float)sample.AccelX(), (float)sample.AccelY(), (float)sample.AccelZ());
         // Near-zero accelerometer readings are skipped because normalizing them would yield NaN.
         if (accel.LengthSquared() < 1f)
         {
@@ -521,8 +521,8 @@ public sealed class HeadTracker : IDisposable
         {
             // The first reading seeds the average; afterwards it moves 1% toward each new value.
             _gravityScale = _gravityScale == 0.0 ? gravity : _gravityScale + (gravity - _gravityScale) * 0.01;
-            _gyroBias = _center.A();
-            _centerMode = _center.a();
+            _gyroBias = _center.Bias();
+            _centerMode = _center.CurrentMode();
             _smoothedDirection = _smoothedDirection == Vector3.Zero
                 ? accel
                 : Vector3.Normalize(Vector3.Lerp(_smoothedDirection, accel, 0.05f));
@@ -569,9 +569,9 @@ public sealed class HeadTracker : IDisposable
         _worldSide = Vector3.Cross(_worldUp, _worldForward);
 
         // Smoothers are reset so the jump in angles from the new reference is not smoothed across.
-        _yawSmoother.b();
-        _pitchSmoother.b();
-        _rollSmoother.b();
+        _yawSmoother.Reset();
+        _pitchSmoother.Reset();
+        _rollSmoother.Reset();
 
         _referenceReady = true;
     }
@@ -602,19 +602,19 @@ public sealed class HeadTracker : IDisposable
         // Smoothing setting 0 maps to 6.0 and 1 maps to 0.25; out-of-range settings are clamped
         // first.
         double smoothing = Lerp(6.0, 0.25, _settings.Smoothing);
-        AxisSmoother[] array = new AxisSmoother[3] { _yawSmoother, _pitchSmoother, _rollSmoother };
-        foreach (AxisSmoother smoother in array)
+        LowPassFilter[] array = new LowPassFilter[3] { _yawSmoother, _pitchSmoother, _rollSmoother };
+        foreach (LowPassFilter smoother in array)
         {
-            smoother.A(smoothing);
-            smoother.a(0.03);
+            smoother.MinCutoff = smoothing;
+            smoother.Beta = 0.03;
         }
-        yaw = _yawSmoother.A(yaw, dt);
-        pitch = _pitchSmoother.A(pitch, dt);
-        roll = _rollSmoother.A(roll, dt);
+        yaw = _yawSmoother.Filter(yaw, dt);
+        pitch = _pitchSmoother.Filter(pitch, dt);
+        roll = _rollSmoother.Filter(roll, dt);
         HeadPose smoothed = new HeadPose(yaw, pitch, roll);
-        yaw = CurvePresets.A(_settings.YawCurve, yaw);
-        pitch = CurvePresets.A(_settings.PitchCurve, pitch);
-        roll = CurvePresets.A(_settings.RollCurve, roll);
+        yaw = CurvePresets.EvaluateCurve(_settings.YawCurve, yaw);
+        pitch = CurvePresets.EvaluateCurve(_settings.PitchCurve, pitch);
+        roll = CurvePresets.EvaluateCurve(_settings.RollCurve, roll);
         // Gain and inversion follow the curve; results are clamped to ±180 for yaw and ±90 for
         // pitch and roll.
         HeadPose mapped = new HeadPose(Math.Clamp(yaw * _settings.YawGain * (_settings.InvertYaw ? -1 : 1), -180.0, 180.0),
@@ -631,9 +631,9 @@ public sealed class HeadTracker : IDisposable
 
         // While paused or on unsupported firmware, a zero pose is still sent so the output keeps
         // receiving frames; the internal poses stay current for the UI.
-        if (_paused || !_firmwareSupported) { _output?.A(default(HeadPose), default(HeadPose), default(Vector3)); return; }
+        if (_paused || !_firmwareSupported) { _output?.Publish(default(HeadPose), default(HeadPose), default(Vector3)); return; }
 
-        _output?.A(mapped, raw, neck);
+        _output?.Publish(mapped, raw, neck);
     }
 
     /// <summary>
@@ -671,10 +671,10 @@ public sealed class HeadTracker : IDisposable
     /// </summary>
     public static Vector3 ComputeNeckOffset(HeadPose o, bool neckModelInvert)
     {
-        double yaw = o.A() * DegToRad;
-        double pitch = o.a() * DegToRad;
+        double yaw = o.Yaw() * DegToRad;
+        double pitch = o.Pitch() * DegToRad;
         // Angles are applied roll, then pitch, then yaw, with roll and pitch negated.
-        Matrix4x4 rotation = Matrix4x4.CreateRotationZ((float)(0.0 - o.B() * DegToRad)) * Matrix4x4.CreateRotationX((float)(0.0 - pitch)) * Matrix4x4.CreateRotationY((float)yaw);
+        Matrix4x4 rotation = Matrix4x4.CreateRotationZ((float)(0.0 - o.Roll() * DegToRad)) * Matrix4x4.CreateRotationX((float)(0.0 - pitch)) * Matrix4x4.CreateRotationY((float)yaw);
         Vector3 vector = Vector3.Transform(NeckPivot, rotation) - NeckPivot;
         if (!neckModelInvert) return vector;
 

@@ -8,7 +8,7 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using Localization2;
+using Localization;
 
 namespace App.Security;
 
@@ -23,6 +23,9 @@ public static class Localizer
     public static string Language { get; private set; } = StringTable.Text283();
 
     public static bool IsDefaultLanguage => Language == StringTable.Text115();
+
+    /// <summary>The language picker's tag for Hungarian.</summary>
+    public const string Hu = "hu";
 
     /// <summary>The culture strings are currently being resolved against.</summary>
     public static CultureInfo Culture { get; private set; } = new CultureInfo(StringTable.Text284());
@@ -89,6 +92,8 @@ public static class Localizer
     /// </summary>
     public static string TranslateFormat(string key, params object[] args) =>
         string.Format(Translate(key), args);
+
+    public static string L(string key, params object[] args) => args.Length == 0 ? Translate(key) : TranslateFormat(key, args);
 
     public static void Localize(DependencyObject element)
     {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
-using Localization2;
+using Localization;
 using Microsoft.Win32;
 
 namespace App.Security;

@@ -58,11 +58,11 @@ namespace App.Security
         /// connected, then setup, output and error rows, which are always present. The conflicts
         /// list must not be null.
         /// </summary>
-        public static List<ReportLine> BuildChecklist(DeviceState tracker, AppSettings settings, DeviceOutput output, IReadOnlyList<string> conflicts)
+        public static List<ReportLine> BuildChecklist(TrackerStatus tracker, AppSettings settings, GameDetector? output, IReadOnlyList<string> conflicts)
         {
             List<ReportLine> items = new List<ReportLine>();
 
-            bool connected = tracker.State() == ConnectionState.Connected;
+            bool connected = tracker.Connection() == ConnectionState.Connected;
             if (connected)
             {
                 // The reconnect count is shown only when nonzero; more than two reconnects turns
@@ -103,7 +103,7 @@ namespace App.Security
 
                 // This row appears only when calibration is missing; a calibrated tracker gets no
                 // calibration row.
-                if (!tracker.IsCalibrated())
+                if (!tracker.ImuPresent())
                 {
                     items.Add(new ReportLine(Format.Resolve(StringTable.Text368()), CurveType.Dynamic, Format.Resolve(StringTable.Text369()) + Format.Resolve(StringTable.Text370()), StatusCode.Zero, null));
                 }
@@ -116,7 +116,7 @@ namespace App.Security
                 {
                     items.Add(new ReportLine(Format.Resolve(StringTable.Text371()), CurveType.Fixed, Format.Apply(StringTable.Text372(), new object[] { tracker.FirmwareVersion() }), StatusCode.Zero, null));
                 }
-                else if (tracker.IsCalibrated() && currentBundle != null && currentBundle.Version > tracker.FirmwareVersion())
+                else if (tracker.ImuPresent() && currentBundle != null && currentBundle.Version > tracker.FirmwareVersion())
                 {
                     items.Add(new ReportLine(Format.Resolve(StringTable.Text371()), CurveType.Fixed, Format.Apply(StringTable.Text373(), new object[] { tracker.FirmwareVersion(), currentBundle.Version }), StatusCode.SevenAlt, Format.Resolve(StringTable.Text374())));
                 }
@@ -180,7 +180,7 @@ namespace App.Security
                 items.Add(new ReportLine(Format.Resolve(StringTable.Text388()), CurveType.Fixed, Format.Resolve(StringTable.Text389()), StatusCode.ThreeAlt, Format.Resolve(StringTable.Text390())));
             }
 
-            if (tracker.HasConflict())
+            if (tracker.Paused())
             {
                 items.Add(new ReportLine(Format.Resolve(StringTable.Text393()), CurveType.Fixed, Format.Resolve(StringTable.Text394()), StatusCode.Four, Format.Resolve(StringTable.Text395())));
             }
@@ -204,7 +204,7 @@ namespace App.Security
         /// Produces the plain-text report: header, one line per check, tracker values, settings and
         /// up to 25 recent log lines. A null deviceInfo is replaced with a placeholder.
         /// </summary>
-        public static string BuildReportText(DeviceState tracker, string deviceInfo, AppSettings settings, IReadOnlyList<ReportLine> checks)
+        public static string BuildReportText(TrackerStatus tracker, string deviceInfo, AppSettings settings, IReadOnlyList<ReportLine> checks)
         {
             StringBuilder sb = new StringBuilder();
 
@@ -232,7 +232,7 @@ namespace App.Security
             sb.AppendLine(string.Format(inv, StringTable.Text415(), tracker.ImuFps(), tracker.ForwardConfidence(), tracker.Gravity().X, tracker.Gravity().Y, tracker.Gravity().Z, tracker.CenterMode(), tracker.ReconnectCount(), tracker.LastScanResult(), tracker.DetectedPorts()));
             // When no firmware bundle is loaded, the null-conditional version becomes null and
             // appends nothing.
-            sb.AppendLine(StringTable.Text416() + tracker.FirmwareVersion() + StringTable.Text417() + (tracker.IsCalibrated() ? StringTable.Text419() : StringTable.Text418()) + StringTable.Text420() + (tracker.IsUnitTested() ? StringTable.Text422() : StringTable.Text421()) + StringTable.Text423() + FirmwareBundle.Current?.Version);
+            sb.AppendLine(StringTable.Text416() + tracker.FirmwareVersion() + StringTable.Text417() + (tracker.ImuPresent() ? StringTable.Text419() : StringTable.Text418()) + StringTable.Text420() + (tracker.IsUnitTested() ? StringTable.Text422() : StringTable.Text421()) + StringTable.Text423() + FirmwareBundle.Current?.Version);
             sb.AppendLine();
 
             // Settings
@@ -245,7 +245,7 @@ namespace App.Security
             sb.AppendLine(StringTable.Text437() + settings.AutoCenter + StringTable.Text5() + Format.Current() + StringTable.Text438() + settings.ViewMode + StringTable.Text439() + settings.ActiveProfile + StringTable.Text440() + settings.Profiles.Count + StringTable.Text441());
 
             // Recent log lines
-            IReadOnlyList<string> recentLines = LineSource.Recent(25);
+            IReadOnlyList<string> recentLines = ErrorLog.GetRecentEntries(25);
             // The log section, including its blank separator line, is left out entirely when there
             // are no recent lines.
             if (recentLines.Count > 0)

@@ -12,7 +12,7 @@ public static class SignatureVerifier
     /// </summary>
     private const string TagPrefix = "PHT1|";
 
-    private const string PublicKeyBase64 = "PUBLIC_KEY_SPKI_BASE64";
+    private const string PublicKeyBase64 = EncodedConstants.EncodedValue;
 
     private static readonly Lazy<ECDsa> PublicKey = new(LoadPublicKey);
 

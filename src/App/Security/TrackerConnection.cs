@@ -1,11 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Threading;
-using Localization2;
+using Localization;
 using Microsoft.Win32;
 using PiHeadTracker.Core;
 
@@ -25,7 +26,11 @@ public sealed class TrackerConnection : IDisposable
     public string? DeviceId { get; private set; }
     public int ProtocolVersion { get; private set; }
     public bool IsVerified { get; private set; }
-    public bool IsListening { get; private set; }
+    /// <summary>
+    /// Set while the device recalibrates its gyro after the zero command: it acknowledges the
+    /// command with a line that repeats it, and its next frame ends the calibration.
+    /// </summary>
+    public bool IsCalibrating { get; private set; }
 
     /// <summary>
     /// Protocol version 1 and later use half the version 0 scale.
@@ -214,6 +219,36 @@ public sealed class TrackerConnection : IDisposable
             try { _port.Write(StringTable.Text337()); } catch { }
             throw;
         }
+    }
+
+    /// <summary>
+    /// Reads one line and returns its frame as a sample, or null on a timeout or a line that is no
+    /// frame. dt comes from the frame's time field (microseconds, 7th field) when it has one, and
+    /// from the stopwatch otherwise.
+    /// </summary>
+    public OrientationSample? ReadSample()
+    {
+        string line;
+        try { line = _port.ReadLine().Trim(); }
+        catch (TimeoutException) { return null; }
+        if (line.StartsWith(StringTable.Text526(), StringComparison.Ordinal)) { IsCalibrating = true; return null; }
+        if (!line.StartsWith('$') || !line.EndsWith('#')) { return null; }
+        var fields = line[1..^1].Split(',');
+        var values = new double[Math.Min(fields.Length, 7)];
+        if (values.Length < 6) { return null; }
+        for (int i = 0; i < values.Length; i++)
+        {
+            if (!double.TryParse(fields[i], NumberStyles.Float, CultureInfo.InvariantCulture, out values[i])) { return null; }
+        }
+        IsCalibrating = false;
+        double dt = _clock.Elapsed.TotalSeconds;
+        _clock.Restart();
+        if (values.Length == 7)
+        {
+            if (_lastTimestamp >= 0) { dt = (values[6] - _lastTimestamp) / 1e6; }
+            _lastTimestamp = values[6];
+        }
+        return new OrientationSample(values[0], values[1], values[2], values[3], values[4], values[5], dt);
     }
 
     public void SendLine(string line)

@@ -9,7 +9,7 @@ namespace PiHeadTracker.Core;
 public sealed class AppSettings
 {
     // ----- Mount/axis -----
-    public string ForwardAxis { get; set; } = "Axis.NegZ";
+    public string ForwardAxis { get; set; } = "-Z";
 
     /// Body-frame unit vector pointing at the head's forward (nose), set by the setup assistant.
     public float[]? ForwardVector { get; set; }
@@ -44,7 +44,7 @@ public sealed class AppSettings
             Profiles.Insert(0, def);
         }
         if (!Profiles.Any(p => p.Name == ActiveProfile))
-            ActiveProfile = "Profile.Default";
+            ActiveProfile = Profile.DefaultName;
     }
 
     [JsonIgnore]
@@ -68,7 +68,7 @@ public sealed class AppSettings
     public string LastVersion { get; set; } = "";
 
     // ----- View -----
-    public string ViewMode { get; set; } = "View.First";
+    public string ViewMode { get; set; } = "3d";
 
     /// Display language.
     public string Language { get; set; } = "";
@@ -77,8 +77,8 @@ public sealed class AppSettings
     public int AutoCenter { get; set; } = 1;
 
     /// Key bindings.
-    public string RecenterHotkey { get; set; } = "Hotkey.CtrlShiftHome";
-    public string PauseHotkey { get; set; } = "Hotkey.CtrlShiftEnd";
+    public string RecenterHotkey { get; set; } = "Ctrl+Shift+Home";
+    public string PauseHotkey { get; set; } = "Ctrl+Shift+End";
     public string RecenterJoyButton { get; set; } = "";
     public string PauseJoyButton { get; set; } = "";
 
@@ -93,7 +93,7 @@ public sealed class AppSettings
     /// Named settings configurations — snapshots of the tuning/filter values,
     /// selectable in the profile dropdown. The "Default" profile always exists.
     public List<Profile> Profiles { get; set; } = new();
-    public string ActiveProfile { get; set; } = "Profile.Default";
+    public string ActiveProfile { get; set; } = Profile.DefaultName;
 
     // ----- Setup -----
     public bool SetupCompleted { get; set; } = false;
@@ -111,8 +111,8 @@ public sealed class AppSettings
     private static string FilePath =>
         Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "App.Name",
-            "File.Settings");
+            "PiHeadTracker",
+            "settings.json");
 
     public static AppSettings Load()
     {
@@ -135,7 +135,7 @@ public sealed class AppSettings
         {
             // On a read or parse failure, the bad file is copied aside first. The backup is tried
             // next, and if it also fails, defaults are used.
-            ErrorLog.Write("Diag.SettingsReadFailed", ex);
+            ErrorLog.LogException("Settings could not be read", ex);
             // Preserve the corrupt file so the user can recover it.
             try { File.Copy(path, path + ".broken", overwrite: true); } catch { }
             // Then salvage what we can from the previous good backup
@@ -168,7 +168,7 @@ public sealed class AppSettings
                 else
                     File.Move(tmp, FilePath);
             }
-            catch (Exception ex) { ErrorLog.Write("Diag.SettingsSaveFailed", ex); }
+            catch (Exception ex) { ErrorLog.LogException("Settings could not be saved", ex); }
         }
     }
 

@@ -20,7 +20,7 @@ public sealed class UpdateInfo
     /// otherwise <see cref="Notes"/>.
     /// </summary>
     [JsonIgnore]
-    public string[] LocalNotes => Localizer.a() && NotesEn.Length != 0 ? NotesEn : Notes;
+    public string[] LocalNotes => !Localizer.IsDefaultLanguage && NotesEn.Length != 0 ? NotesEn : Notes;
 
     [JsonPropertyName("format")]
     public string Format { get; init; }
