@@ -66,6 +66,7 @@ public partial class MainWindow : Window
         // tolerates null.
         try { _output = new GameDetector(); } catch { _output = null; }
         _tracker = new HeadTracker(_settings, _output);
+        UpdatePauseUi();
         VersionText.Text = Localizer.L(L.VersionFmt, VersionInfo.GetVersionString());
 
         StartupRegistry.RefreshEntry();

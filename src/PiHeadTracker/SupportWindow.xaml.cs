@@ -29,7 +29,8 @@ public partial class SupportWindow : Window
         BuildHelp();
         Refresh();
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        // Rows are rebuilt on each tick, so a click in progress is not cut off by a rebuild.
+        // Rows are rebuilt on each tick, except while the left mouse button is down, so a click in
+        // progress is not cut off by a rebuild.
         timer.Tick += (_, _) => { if (System.Windows.Input.Mouse.LeftButton == System.Windows.Input.MouseButtonState.Released) Refresh(); };
         timer.Start();
         Closed += (_, _) => timer.Stop();

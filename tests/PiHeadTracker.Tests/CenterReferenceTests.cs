@@ -20,8 +20,8 @@ public class CenterReferenceTests
         Assert.Equal(CenterReference.Mode.Resting, center.CurrentMode());
         Assert.True(Vector3.Distance(bias, center.Bias()) < 1e-4f);
 
-        // A steady turn is no rest, however smooth: the learned bias is held.
-        for (int i = 0; i < 300; i++) center.Add(bias + new Vector3(0, 0, 30));
+        // A steady turn is no rest, however slow and smooth: the learned bias is held.
+        for (int i = 0; i < 300; i++) center.Add(bias + new Vector3(0, 0, 3));
         Assert.Equal(CenterReference.Mode.Steady, center.CurrentMode());
         Assert.True(Vector3.Distance(bias, center.Bias()) < 1e-4f);
 

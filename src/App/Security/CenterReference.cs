@@ -19,8 +19,9 @@ public sealed class CenterReference
     }
 
     /// <summary>
-    /// A sample counts as still when it is this close to the recent average rate, and that average
-    /// is no larger than a gyro's bias can be.
+    /// A sample counts as still when it is this close to the recent average rate (once a bias is
+    /// learned, to that bias, so a slow turn stays a turn), and that average is no larger than a
+    /// gyro's bias can be.
     /// </summary>
     private const float StillDeviation = 1.5f;
     private const float MaxBias = 5f;
@@ -44,7 +45,8 @@ public sealed class CenterReference
     {
         _average = _started ? _average + (rate - _average) * 0.05f : rate;
         _started = true;
-        bool still = (rate - _average).Length() < StillDeviation && _average.Length() < MaxBias;
+        Vector3 reference = _mode == Mode.Learning ? _average : _bias;
+        bool still = (rate - reference).Length() < StillDeviation && _average.Length() < MaxBias;
         _stillCount = still ? _stillCount + 1 : 0;
         if (_stillCount >= StillSamples)
         {

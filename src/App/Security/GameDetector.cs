@@ -133,15 +133,18 @@ public sealed class GameDetector : IDisposable
         }
     }
 
-    /// <summary>Writes counter, angles in radians, raw angles and the neck offset as position (mm).</summary>
+    /// <summary>
+    /// Writes counter, angles in radians, raw angles and the neck offset as position (mm). The block
+    /// counts yaw and roll as positive to the left, the tracker to the right, so both are negated.
+    /// </summary>
     internal static void WriteFrame(Span<byte> frame, uint counter, HeadPose mapped, HeadPose raw, Vector3 neck)
     {
         BinaryPrimitives.WriteUInt32LittleEndian(frame, counter);
         ReadOnlySpan<float> values =
         [
-            (float)(mapped.Yaw() * DegToRad), (float)(mapped.Pitch() * DegToRad), (float)(mapped.Roll() * DegToRad),
+            (float)(-mapped.Yaw() * DegToRad), (float)(mapped.Pitch() * DegToRad), (float)(-mapped.Roll() * DegToRad),
             neck.X, neck.Y, neck.Z,
-            (float)(raw.Yaw() * DegToRad), (float)(raw.Pitch() * DegToRad), (float)(raw.Roll() * DegToRad),
+            (float)(-raw.Yaw() * DegToRad), (float)(raw.Pitch() * DegToRad), (float)(-raw.Roll() * DegToRad),
             0f, 0f, 0f,
         ];
         for (int i = 0; i < values.Length; i++)
