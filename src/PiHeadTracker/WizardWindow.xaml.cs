@@ -92,7 +92,7 @@ public partial class WizardWindow : Window
                 Show("CenterFocus", Localizer.Translate("Keep the tracker still"),
                     Localizer.Translate("Put the tracker down on your desk, or hold your head completely still, so the sensor can calibrate. Press Ready when it is still."));
                 PrimaryButton.Content = Localizer.Translate("Ready");
-                SecondaryButton.Content = Localizer.Translate("Skip this step");
+                SecondaryButton.Content = Localizer.Translate("Back");
                 break;
 
             case WizardStep.Settle:
@@ -207,7 +207,7 @@ public partial class WizardWindow : Window
     {
         switch (_step)
         {
-            case WizardStep.LevelHold: Go(WizardStep.NodHold); break;
+            case WizardStep.LevelHold: Go(WizardStep.Intro); break;
             case WizardStep.Finished: Go(WizardStep.NodHold); break;           // redo
             default: Close(); break;                        // skip/cancel
         }
